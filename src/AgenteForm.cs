@@ -316,7 +316,7 @@ public sealed class AgenteForm : Form
         int i = carga.IndexOf('|');
         string tipo = i < 0 ? carga : carga[..i];
         string resto = i < 0 ? "" : carga[(i + 1)..];
-        if (tipo == "LOG") Anotar(resto);
+        if (tipo == "LOG") LogAgente(resto);
         else if (tipo == "ESTADO") PonerEstado(resto.Split('|'));
         else if (tipo == "SALIR") Salir(resto);
     }
