@@ -28,7 +28,7 @@ public sealed class Motor
     public bool Admin { get; } = EsAdministrador();
 
     /// <summary>El identificador que dio Altanix; null hasta registrarse.</summary>
-    public string? IdRegistro { get; private set; } = NuloSiVacio(Ajustes.Leer("id"));
+    public string? IdRegistro { get; private set; } = Ajustes.Leer("id") is { Length: > 0 } id ? id : null;
     public EstadoAcceso Estado { get; private set; }
     public bool SshdCaido { get; private set; }
     public bool OperadorConectado { get; private set; }
@@ -291,8 +291,6 @@ public sealed class Motor
         using (var azar = RandomNumberGenerator.Create()) azar.GetBytes(datos);
         return Convert.ToHexString(datos);
     }
-
-    private static string? NuloSiVacio(string s) => s == "" ? null : s;
 
     private static bool EsAdministrador()
     {

@@ -54,7 +54,7 @@ public abstract class ConCarpeta : IDisposable
         return form!;
     }
 
-    /// <summary>Cierra los formularios del hilo del formulario, como al salir del programa.</summary>
+    /// <summary>Cierra el formulario como al salir del programa (Application.Exit).</summary>
     protected static void Cerrar(Form form)
     {
         try { form.Invoke(new Action(Application.Exit)); } catch { }
