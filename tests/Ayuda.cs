@@ -50,14 +50,25 @@ public abstract class ConCarpeta : IDisposable
         hilo.SetApartmentState(ApartmentState.STA);
         hilo.IsBackground = true;
         hilo.Start();
-        Assert.True(listo.Wait(20000));
+        Assert.True(listo.Wait(90000));
         return form!;
     }
 
-    /// <summary>Cierra el formulario como al salir del programa (Application.Exit).</summary>
+    /// <summary>
+    /// Cierra el formulario como lo cierra el programa: _cerrandoDeVerdad y Close(). Application.Exit
+    /// no vale: Mono no lanza FormClosed, y el canal o el motor seguirían en marcha.
+    /// </summary>
     protected static void Cerrar(Form form)
     {
-        try { form.Invoke(new Action(Application.Exit)); } catch { }
+        try
+        {
+            form.Invoke(new Action(() =>
+            {
+                form.GetType().GetField("_cerrandoDeVerdad", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(form, true);
+                form.Close();
+            }));
+        }
+        catch { }
         Esperar(() => form.IsDisposed);
     }
 

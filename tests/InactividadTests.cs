@@ -77,8 +77,10 @@ public class InactividadTests : ConCarpeta
         try
         {
             Esperar(() => File.Exists(Path.Combine(Dir, "agente.log")) && File.ReadAllText(Path.Combine(Dir, "agente.log")).Contains("Icono de la bandeja puesto a la vista."), 30);
-            Assert.Equal(1, Registry.CurrentUser.OpenSubKey(Iconos + @"\prueba-propio")!.GetValue("IsPromoted"));
-            Assert.Null(Registry.CurrentUser.OpenSubKey(Iconos + @"\prueba-ajeno")!.GetValue("IsPromoted"));
+            // Mono guarda su registro en disco unos segundos después: se lee de nuevo hasta verlo.
+            object? Promovido(string icono) { using var clave = Registry.CurrentUser.OpenSubKey(Iconos + @"\" + icono)!; return clave.GetValue("IsPromoted"); }
+            Esperar(() => Equals(Promovido("prueba-propio"), 1));
+            Assert.Null(Promovido("prueba-ajeno"));
         }
         finally
         {
