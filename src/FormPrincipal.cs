@@ -163,7 +163,7 @@ public sealed class FormPrincipal : Form {
       } catch { }
     };
 
-    var cols = new FlowLayoutPanel {
+    var botones = new FlowLayoutPanel {
       AutoSize = true,
       FlowDirection = FlowDirection.LeftToRight,
       Margin = new Padding(0, 8, 0, 8),
@@ -173,18 +173,18 @@ public sealed class FormPrincipal : Form {
     _btnMinimizar.FlatStyle = FlatStyle.Flat;
     _btnMinimizar.Margin = new Padding(0, 0, 10, 0);
     _btnMinimizar.Click += (_, _) => WindowState = FormWindowState.Minimized;
-    cols.Controls.Add(_btnMinimizar);
+    botones.Controls.Add(_btnMinimizar);
 
     _btnCerrar.Text = "Cerrar conexión";
     _btnCerrar.Size = new Size(150, 46);
     _btnCerrar.FlatStyle = FlatStyle.Flat;
     _btnCerrar.Margin = new Padding(0);
     _btnCerrar.Click += (_, _) => CerrarAcceso();
-    cols.Controls.Add(_btnCerrar);
+    botones.Controls.Add(_btnCerrar);
 
     // ----- opciones que puede usar el cliente -------------------------
 
-    var info = new FlowLayoutPanel {
+    var opciones = new FlowLayoutPanel {
       AutoSize = true,
       FlowDirection = FlowDirection.TopDown,
       Margin = new Padding(0, 4, 0, 4),
@@ -216,9 +216,9 @@ public sealed class FormPrincipal : Form {
       _motor.PonerPermiso(_chkPermiso.Checked);
     };
 
-    info.Controls.Add(_chkInicio);
-    info.Controls.Add(_chkBandeja);
-    info.Controls.Add(_chkPermiso);
+    opciones.Controls.Add(_chkInicio);
+    opciones.Controls.Add(_chkBandeja);
+    opciones.Controls.Add(_chkPermiso);
 
     _txtLog.Multiline = true;
     _txtLog.ReadOnly = true;
@@ -233,8 +233,8 @@ public sealed class FormPrincipal : Form {
     raiz.Controls.Add(_lblEstado, 0, 1);
     raiz.Controls.Add(_lblDetalle, 0, 2);
     raiz.Controls.Add(_lnkVersion, 0, 3);
-    raiz.Controls.Add(cols, 0, 4);
-    raiz.Controls.Add(info, 0, 5);
+    raiz.Controls.Add(botones, 0, 4);
+    raiz.Controls.Add(opciones, 0, 5);
     raiz.Controls.Add(_txtLog, 0, 6);
 
     Controls.Add(raiz);
