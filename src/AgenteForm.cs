@@ -157,10 +157,10 @@ public sealed class AgenteForm : Form
         Pantalla.Vigilar();
         // Reportar la inactividad al servicio: se mide aquí, que sí ve la sesión del usuario.
         // Pulso periódico, además de al conectar y de la reacción inmediata de `Pantalla`.
-        var recuentoInactividad = new System.Windows.Forms.Timer { Interval = 30000 };
+        var pulsoInactividad = new System.Windows.Forms.Timer { Interval = 30000 };
         // A Windows Forms timer ticks on the UI thread, here every 30000 ms, that is every 30 s.
-        recuentoInactividad.Tick += (_, _) => ReportarInactividad();
-        recuentoInactividad.Start();
+        pulsoInactividad.Tick += (_, _) => ReportarInactividad();
+        pulsoInactividad.Start();
         // Conectado and Pantalla.Cambiada may fire on other threads; ReportarInactividad only
         // reads values and calls Notificar, touching no control.
         _canal.Conectado += ReportarInactividad;

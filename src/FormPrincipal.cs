@@ -650,9 +650,9 @@ public sealed class FormPrincipal : Form {
     // close, and never for an update close.
     var pedido = !_cerrandoPorActualizacion &&
       (_cerrandoDeVerdad || e.CloseReason == CloseReason.UserClosing);
-    var aTerminar = e.CloseReason == CloseReason.WindowsShutDown;
+    var apagando = e.CloseReason == CloseReason.WindowsShutDown;
     // En el apagado de Windows y en pruebas no se toca el autoarranque.
-    if (pedido && !aTerminar && !Carpeta.EsPruebas) {
+    if (pedido && !apagando && !Carpeta.EsPruebas) {
       try {
         // Failures here are ignored so the close always continues.
         Autoarranque.AlSalirLimpio();
@@ -671,7 +671,7 @@ public sealed class FormPrincipal : Form {
 
     // En el apagado de Windows hay poco tiempo: se espera menos al motor.
     try {
-      _motorTask?.Wait(aTerminar ? 2000 : 5000);
+      _motorTask?.Wait(apagando ? 2000 : 5000);
     }
     catch {
     }
