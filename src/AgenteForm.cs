@@ -476,7 +476,7 @@ public sealed class AgenteForm : Form
         try
         {
             // If BeginInvoke throws, the catch below answers false right away.
-            if (InvokeRequired) BeginInvoke(new Action(() => PedirConsentimientoCore(tcs)));
+            if (InvokeRequired) BeginInvoke(() => PedirConsentimientoCore(tcs));
             else PedirConsentimientoCore(tcs);
         }
         catch { tcs.TrySetResult(false); }

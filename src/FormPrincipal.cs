@@ -504,11 +504,10 @@ public sealed class FormPrincipal : Form {
         _ = ActualizarAsync();
     }
 
-    var conectado = _motor.OperadorConectado;
     var etiqueta = string.IsNullOrEmpty(_motor.IdRegistro)
       ? ""
       : " · " + _motor.IdRegistro;
-    var aviso = conectado
+    var aviso = _motor.OperadorConectado
       ? "Asistencia Altanix — CONECTADO"
       : "Asistencia Altanix" + etiqueta;
     // Truncated to at most 63 characters; a 70-character text keeps only its first 63.
