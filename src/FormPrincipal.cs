@@ -429,7 +429,7 @@ public sealed class FormPrincipal : Form {
     (int)(a.G + (b.G - a.G) * t),
     (int)(a.B + (b.B - a.B) * t));
 
-    private void RefrescarUI() {
+  private void RefrescarUI() {
     // Mientras no haya identificador de registro se muestra el nombre del equipo.
     _lblEquipo.Text = string.IsNullOrEmpty(_motor.IdRegistro)
       ? _motor.Maquina
